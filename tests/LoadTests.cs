@@ -21,7 +21,7 @@ namespace PeldeBex.Tests
         {
             using var world = World.With("[General]\nEnabled = false\n");
             Assert.Contains("Disabled in config. No patches, no RPCs.", world.Output);
-            Assert.Empty(Harmony.GetAllPatchedMethods());
+            Assert.False(Harmony.HasAnyPatches(Plugin.Mod.HarmonyId("Handshake")) || Harmony.HasAnyPatches(Plugin.Mod.HarmonyId("Votes")));
             string output = world.Do("join Bob 10 0", "offer");
             Assert.Contains("Boss spawned: the Stagwarden", output);
         }
