@@ -44,10 +44,8 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component { }
-
     /// <summary>The host calls Awake, Start, Update and OnGUI by name, as the engine does.</summary>
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public sealed class Transform
     {
@@ -109,11 +107,11 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None, Escape, Return, Space,
+        None,
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, MiddleCenter }
+    public enum TextAnchor { UpperLeft }
 
     public struct Color
     {
@@ -207,5 +205,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null, Vulkan, Direct3D11 }
+    public enum GraphicsDeviceType { Null, Vulkan }
 }

@@ -7,17 +7,11 @@ namespace PeldeBex.Core
     /// patch is taken out whole, so no half of it stays in.</summary>
     internal sealed class PatchGroup
     {
-        public string Name { get; }
         public bool Applied { get; private set; }
-
-        private PatchGroup(string name)
-        {
-            Name = name;
-        }
 
         public static PatchGroup Apply(ModInfo mod, string name, Type[] classes)
         {
-            var group = new PatchGroup(name);
+            var group = new PatchGroup();
             var harmony = new Harmony(mod.HarmonyId(name));
             try
             {
