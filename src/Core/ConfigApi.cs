@@ -216,7 +216,8 @@ namespace PeldeBex.Core
             ZNet net = ZNet.instance;
             if (net == null) return;
             // Only the server answers.
-            if (net.IsServer() ? sender != ZNet.GetUID() : net.GetPeer(sender) == null || !net.GetPeer(sender).m_server) return;
+            ZNetPeer from = net.GetPeer(sender);
+            if (net.IsServer() ? sender != ZNet.GetUID() : from == null || !from.m_server) return;
             int counter = pkg.ReadInt();
             string key = pkg.ReadString();
             string scope = pkg.ReadString();
