@@ -86,6 +86,8 @@ namespace PeldeBex.Example
             _api.GetField(ConfigApiNames.OnChanged).SetValue(null, new Action(
                 () => Say("Synced values changed (change " + ApiGet(ConfigApiNames.ChangeCounter) + ").")));
             Watch(false);
+            // The game's first frame comes before anyone can type a command.
+            Frame();
         }
 
         public static void Say(string text) { Console.Out.WriteLine(text); }

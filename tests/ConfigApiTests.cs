@@ -29,8 +29,11 @@ namespace PeldeBex.Tests
             }
             using (var world = new World(config: folder))
             {
-                Assert.Contains("Effective: 20\nSource: World", world.Do("cfg values Vote.Radius"));
-                Assert.Contains("Effective: 100\nSource: ServerDefault", world.Do("cfg set clearworld Vote.Radius", "cfg values Vote.Radius"));
+                Assert.Equal(20f, Plugin.Cfg.Radius.Value);
+                // The first command changes a value, and the change is still told.
+                string output = world.Do("cfg set clearworld Vote.Radius", "cfg values Vote.Radius");
+                Assert.Contains("Synced values changed", output);
+                Assert.Contains("Effective: 100\nSource: ServerDefault", output);
             }
         }
 
