@@ -20,7 +20,6 @@ namespace PeldeBex.Example
         public const float FrameSeconds = 0.1f;
         public const string Offering = "$item_hornbone";
 
-        private readonly bool _dedicated;
         private readonly BaseUnityPlugin _plugin;
         private readonly ZNet _net;
         private readonly Player _me;
@@ -33,7 +32,6 @@ namespace PeldeBex.Example
 
         public Host(string configFolder, bool dedicated)
         {
-            _dedicated = dedicated;
             Paths.ConfigPath = configFolder;
             Time.unscaledTime = 0f;
             Application.isBatchMode = dedicated;
