@@ -318,8 +318,8 @@ namespace PeldeBex.BossVote
 
                 long requestId = pkg.ReadLong();
                 ZDOID altarId = pkg.ReadZDOID();
-                string boss = VoteText.Clean(pkg.ReadString(), 48);
-                string token = VoteText.Clean(pkg.ReadString(), 48);
+                string boss = VoteText.Clean(pkg.ReadString(), VoteSettings.MaxNameLength);
+                string token = VoteText.Clean(pkg.ReadString(), VoteSettings.MaxNameLength);
                 Vector3 sentPosition = pkg.ReadVector3();
 
                 HandleRequest(sender, requestId, altarId, boss, token, sentPosition);
@@ -362,7 +362,7 @@ namespace PeldeBex.BossVote
             // name stays empty and him stays null, which gets the request refused below.
             foreach (PlayerPoint point in players)
                 if (point.Id == sender) { initiatorName = point.Name; him = point; }
-            initiatorName = VoteText.Clean(initiatorName, 48);
+            initiatorName = VoteText.Clean(initiatorName, VoteSettings.MaxNameLength);
 
             // The place that counts is the altar's, checked on the server.
             // Without a known altar, the position the client sent instead.
@@ -475,7 +475,7 @@ namespace PeldeBex.BossVote
 
                 long voteId = pkg.ReadLong();
                 bool performed = pkg.ReadBool();
-                string reason = VoteText.Clean(pkg.ReadString(), 120);
+                string reason = VoteText.Clean(pkg.ReadString(), VoteSettings.MaxDetailLength);
 
                 Vote vote = _book.Report(voteId, sender, performed);
                 if (vote == null) return;
@@ -629,9 +629,9 @@ namespace PeldeBex.BossVote
                 view.VoteId = pkg.ReadLong();
                 long requestId = pkg.ReadLong();
                 view.InitiatorId = pkg.ReadLong();
-                view.InitiatorName = VoteText.Clean(pkg.ReadString(), 48);
-                string boss = VoteText.Clean(pkg.ReadString(), 48);
-                view.BossToken = VoteText.Clean(pkg.ReadString(), 48);
+                view.InitiatorName = VoteText.Clean(pkg.ReadString(), VoteSettings.MaxNameLength);
+                string boss = VoteText.Clean(pkg.ReadString(), VoteSettings.MaxNameLength);
+                view.BossToken = VoteText.Clean(pkg.ReadString(), VoteSettings.MaxNameLength);
                 float timeout = pkg.ReadSingle();
                 if (float.IsNaN(timeout) || float.IsInfinity(timeout)) timeout = 0f;
                 // A bad or huge timeout cannot leave a card up forever; at most 600 s are shown.
@@ -644,7 +644,7 @@ namespace PeldeBex.BossVote
                 for (int i = 0; i < count; i++)
                 {
                     long id = pkg.ReadLong();
-                    string name = VoteText.Clean(pkg.ReadString(), 48);
+                    string name = VoteText.Clean(pkg.ReadString(), VoteSettings.MaxNameLength);
                     int state = pkg.ReadInt();
                     // An unknown state number is shown as waiting rather than rejected.
                     if (state < 0 || state > (int)VoterState.Declined) state = (int)VoterState.Waiting;
@@ -691,14 +691,14 @@ namespace PeldeBex.BossVote
                 long voteId = pkg.ReadLong();
                 long requestId = pkg.ReadLong();
                 long initiatorId = pkg.ReadLong();
-                string initiatorName = VoteText.Clean(pkg.ReadString(), 48);
+                string initiatorName = VoteText.Clean(pkg.ReadString(), VoteSettings.MaxNameLength);
                 string altarKey = pkg.ReadString();
                 // The boss name is read only to keep the fields in step; the token is what is
                 // shown.
                 pkg.ReadString();
-                string bossToken = VoteText.Clean(pkg.ReadString(), 48);
+                string bossToken = VoteText.Clean(pkg.ReadString(), VoteSettings.MaxNameLength);
                 int rawOutcome = pkg.ReadInt();
-                string detail = VoteText.Clean(pkg.ReadString(), 120);
+                string detail = VoteText.Clean(pkg.ReadString(), VoteSettings.MaxDetailLength);
 
                 // An outcome number this client does not know is treated as Abandoned, so it can
                 // never count as an approval.
@@ -759,7 +759,7 @@ namespace PeldeBex.BossVote
             {
                 if (!FromServer(sender) || pkg.ReadInt() != Protocol) return;
                 long requestId = pkg.ReadLong();
-                string text = VoteText.Clean(pkg.ReadString(), 120);
+                string text = VoteText.Clean(pkg.ReadString(), VoteSettings.MaxDetailLength);
                 // Only a refusal of the current request clears it; one for an older request id is
                 // ignored.
                 if (_pending == null || !_pending.Refused(requestId)) return;
@@ -791,7 +791,7 @@ namespace PeldeBex.BossVote
 
             // Past the deadline the server has already decided; drop the card
             // locally in case the result was delayed in transit.
-            if (_view != null && now >= _view.Deadline + 5f) _view = null;
+            if (_view != null && now >= _view.Deadline + VoteSettings.ViewGraceSeconds) _view = null;
         }
 
         // ── Client: run an approved summon ─────────────────────────────────
