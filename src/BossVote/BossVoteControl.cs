@@ -94,7 +94,7 @@ namespace PeldeBex.BossVote
             pkg.Write(Protocol);
             pkg.Write(view.VoteId);
             pkg.Write(ready);
-            ToServer("Answer", pkg);
+            ToServer(Names.AnswerRpc, pkg);
             return true;
         }
 
@@ -152,12 +152,12 @@ namespace PeldeBex.BossVote
         {
             ZRoutedRpc rpc = ZRoutedRpc.instance;
             if (rpc == null) return;
-            rpc.Register<ZPackage>(Plugin.Mod.RpcName("Request"), RPC_Request);
-            rpc.Register<ZPackage>(Plugin.Mod.RpcName("State"), RPC_State);
-            rpc.Register<ZPackage>(Plugin.Mod.RpcName("Answer"), RPC_Answer);
-            rpc.Register<ZPackage>(Plugin.Mod.RpcName("Result"), RPC_Result);
-            rpc.Register<ZPackage>(Plugin.Mod.RpcName("Report"), RPC_Report);
-            rpc.Register<ZPackage>(Plugin.Mod.RpcName("Refused"), RPC_Refused);
+            rpc.Register<ZPackage>(Plugin.Mod.RpcName(Names.RequestRpc), RPC_Request);
+            rpc.Register<ZPackage>(Plugin.Mod.RpcName(Names.StateRpc), RPC_State);
+            rpc.Register<ZPackage>(Plugin.Mod.RpcName(Names.AnswerRpc), RPC_Answer);
+            rpc.Register<ZPackage>(Plugin.Mod.RpcName(Names.ResultRpc), RPC_Result);
+            rpc.Register<ZPackage>(Plugin.Mod.RpcName(Names.ReportRpc), RPC_Report);
+            rpc.Register<ZPackage>(Plugin.Mod.RpcName(Names.RefusedRpc), RPC_Refused);
             // The handlers are registered before the reset, and the clock is set so timing is
             // sensible before the first Tick.
             ResetState();
@@ -296,7 +296,7 @@ namespace PeldeBex.BossVote
             // request to match against.
             _pending = pending;
             _context = context;
-            ToServer("Request", pkg);
+            ToServer(Names.RequestRpc, pkg);
 
             Say(VoteText.Asking(Display(bossToken)));
             Log.Debug("Asked the server for a ready check at " + altarKey + " for " + itemName
@@ -562,7 +562,7 @@ namespace PeldeBex.BossVote
                     pkg.Write(member.Name);
                     pkg.Write((int)member.State);
                 }
-                ToPeer(recipient.Id, "State", pkg);
+                ToPeer(recipient.Id, Names.StateRpc, pkg);
             }
         }
 
@@ -585,7 +585,7 @@ namespace PeldeBex.BossVote
                 pkg.Write(vote.BossToken);
                 pkg.Write((int)outcome);
                 pkg.Write(detail ?? "");
-                ToPeer(recipient.Id, "Result", pkg);
+                ToPeer(recipient.Id, Names.ResultRpc, pkg);
             }
 
             Log.Debug("Vote " + vote.Id + " ended: " + outcome + (string.IsNullOrEmpty(detail) ? "" : " (" + detail + ")") + ".");
@@ -597,7 +597,7 @@ namespace PeldeBex.BossVote
             pkg.Write(Protocol);
             pkg.Write(requestId);
             pkg.Write(text);
-            ToPeer(target, "Refused", pkg);
+            ToPeer(target, Names.RefusedRpc, pkg);
         }
 
         // ── Client: server messages ────────────────────────────────────────
@@ -895,7 +895,7 @@ namespace PeldeBex.BossVote
             pkg.Write(voteId);
             pkg.Write(performed);
             pkg.Write(reason ?? "");
-            ToServer("Report", pkg);
+            ToServer(Names.ReportRpc, pkg);
         }
 
         // ── Client: keys and prompt ────────────────────────────────────────

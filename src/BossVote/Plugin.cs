@@ -55,7 +55,7 @@ namespace PeldeBex.BossVote
             // Read once. Update and OnGUI use the cached flag.
             _headless = BossVoteControl.Headless;
 
-            Votes = PatchGroup.Apply(Mod, "Votes", VotePatches.All);
+            Votes = PatchGroup.Apply(Mod, Names.VotesGroup, VotePatches.All);
             if (!Votes.Applied)
             {
                 PeldeBex.Core.Log.Error("Boss votes could not be patched. Summoning stays the base game's.");
