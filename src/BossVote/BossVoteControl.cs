@@ -270,8 +270,8 @@ namespace PeldeBex.BossVote
                 return;
             }
 
-            string itemName, bossToken;
-            BossNames(bowl, out itemName, out bossToken);
+            string boss, bossToken;
+            BossNames(bowl, out boss, out bossToken);
 
             Context context = new Context
             {
@@ -282,13 +282,13 @@ namespace PeldeBex.BossVote
             };
 
             long requestId = ++_nextRequestId;
-            PendingSummon pending = new PendingSummon(requestId, altarKey, itemName, _clock);
+            PendingSummon pending = new PendingSummon(requestId, altarKey, boss, _clock);
 
             ZPackage pkg = new ZPackage();
             pkg.Write(Protocol);
             pkg.Write(requestId);
             pkg.Write(bowl.m_nview.GetZDO().m_uid);
-            pkg.Write(itemName);
+            pkg.Write(boss);
             pkg.Write(bossToken);
             pkg.Write(bowl.transform.position);
             // _pending and _context are set before the request goes out. On a host the State or
@@ -299,7 +299,7 @@ namespace PeldeBex.BossVote
             ToServer(Names.RequestRpc, pkg);
 
             Say(VoteText.Asking(Display(bossToken)));
-            Log.Debug("Asked the server for a ready check at " + altarKey + " for " + itemName
+            Log.Debug("Asked the server for a ready check at " + altarKey + " for " + boss
                 + " (request " + requestId + ").");
         }
 
