@@ -24,7 +24,7 @@ namespace PeldeBex.BossVote
             /// Null when the altar uses item stands. This is the offering's shared name, not the
             /// prefab name that is sent as the boss.
             /// </summary>
-            public string ItemName;          // offering item name, when no stands
+            public string ItemName;
             public string BossToken;
         }
 
@@ -400,7 +400,7 @@ namespace PeldeBex.BossVote
             switch (opened.Status)
             {
                 // A repeated request changes nothing and gets no reply.
-                default: return; // a repeated request changed nothing
+                default: return;
 
                 case OpenStatus.AltarBusy:
                     Refuse(sender, requestId, "Someone is already summoning at this altar.");

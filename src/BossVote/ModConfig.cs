@@ -48,13 +48,13 @@ namespace PeldeBex.BossVote
 
             // The bound value is not clamped here. GroupPlanner.Select and VoteBook.Open clamp
             // what they are given.
-            Radius = synced.Bind("Vote", "Radius", BossVote.VoteSettings.DefaultRadius,
+            Radius = synced.Bind("Vote", "Radius", VoteSettings.DefaultRadius,
                 "Meters from the altar a living player must be within to vote, when Vote.Scope is Nearby. " +
-                "From " + BossVote.VoteSettings.MinRadius + " to " + BossVote.VoteSettings.MaxRadius + ".");
+                "From " + VoteSettings.MinRadius + " to " + VoteSettings.MaxRadius + ".");
 
-            TimeoutSeconds = synced.Bind("Vote", "TimeoutSeconds", BossVote.VoteSettings.DefaultTimeoutSeconds,
+            TimeoutSeconds = synced.Bind("Vote", "TimeoutSeconds", VoteSettings.DefaultTimeoutSeconds,
                 "Seconds the group has to answer before the summon is cancelled. " +
-                "From " + BossVote.VoteSettings.MinTimeoutSeconds + " to " + BossVote.VoteSettings.MaxTimeoutSeconds + ".");
+                "From " + VoteSettings.MinTimeoutSeconds + " to " + VoteSettings.MaxTimeoutSeconds + ".");
 
             // Keys are local, so each player picks their own. They are only polled on a peer that
             // is not headless.
